@@ -12,7 +12,6 @@ using DAO.Millewin;
 using log4net;
 using Microsoft.Win32;
 using Millennium.Log;
-using Millennium.PDS.Contract;
 using Newtonsoft.Json.Linq;
 
 namespace CalreMex

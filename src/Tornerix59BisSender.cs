@@ -7,7 +7,6 @@ using Millennium.Millewin.Contract;
 using CalreMex;
 using System.Xml.Serialization;
 using System.Xml;
-using RestSharp;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
@@ -218,7 +217,7 @@ namespace CalreMex
                 urlAnagraficheRem = "https://apit.sanita.tornerix.it/C06/PRPA_AR101304MMG/v1"; //url di default
 
             //chiamata di lettura anagrafiche
-            string risposta = tm.GetAnagraficaPaziente(cfMedico, cfPaziente, null, urlAnagraficheRem);
+            string risposta = tm.GetAnagraficaPaziente(cfMedico, cfPaziente, null, urlAnagraficheRem, true, 60000, null, null, null, false, null, "anagrafica_request", null);
 
             //code analogo all'implementazione dell'api anagrafiche di TornerixManager
             XmlDocument doc = new XmlDocument();

@@ -22,7 +22,7 @@ namespace CalreMex
     using System.IO;
     using System.Xml.Serialization;
 
-    public class TornerixManager
+    public class TornerixManager : ICalreMex
     {
         /// <summary>
         /// Both the request and the response are logged, with their object properties serialized as
@@ -1833,6 +1833,83 @@ namespace CalreMex
 
         public void Init()
         {
+        }
+
+        public bool Debug { get; set; }
+
+        public string Debugdir { get; set; }
+
+        public string GetCertificate(string cfMedico, bool askPin)
+        {
+            CardData carddata;
+            GetCertificate(cfMedico, askPin, out carddata);
+            return Serialize(carddata);
+        }
+
+        /// <summary>
+        /// An empty date is an open end of the interval.
+        /// </summary>
+        public string GetListaPazienti(string cfMedico, string dataInizio, string dataFine, StatoPazienti stato, string url, bool askPin, int timeout, string proxyServer, string proxyUser, string proxyPassword, string token)
+        {
+            DateTime? inizio = string.IsNullOrEmpty(dataInizio) ? (DateTime?)null : DateTime.Parse(dataInizio);
+            DateTime? fine = string.IsNullOrEmpty(dataFine) ? (DateTime?)null : DateTime.Parse(dataFine);
+            return GetListaPazienti(cfMedico, inizio, fine, stato, url, askPin, timeout, proxyServer, proxyUser, proxyPassword, Debug, Debugdir, null, token);
+        }
+
+        public string GetAnagraficaPaziente(string cfMedico, string cfPaziente, string sessoPaziente, string url, bool askPin, int timeout, string proxyServer, string proxyUser, string proxyPassword, string token)
+        {
+            return GetAnagraficaPaziente(cfMedico, cfPaziente, sessoPaziente, url, askPin, timeout, proxyServer, proxyUser, proxyPassword, Debug, Debugdir, null, token);
+        }
+
+        public string GetAnagraficaPazienteById(string cfMedico, string idPaziente, string url, bool askPin, int timeout, string proxyServer, string proxyUser, string proxyPassword)
+        {
+            return GetAnagraficaPazienteById(cfMedico, idPaziente, url, askPin, timeout, proxyServer, proxyUser, proxyPassword, Debug, Debugdir, null);
+        }
+
+        public string GetEsenzioniPaziente(string cfMedico, string cfPaziente, string url, bool askPin, int timeout, string proxyServer, string proxyUser, string proxyPassword, string token)
+        {
+            return GetEsenzioniPaziente(cfMedico, cfPaziente, url, askPin, timeout, proxyServer, proxyUser, proxyPassword, Debug, Debugdir, null, token);
+        }
+
+        public string GetNre(string cfMedico, string tipo, string url, bool askPin, int timeout, string proxyServer, string proxyUser, string proxyPassword, string token)
+        {
+            return GetNre(cfMedico, tipo, url, askPin, timeout, proxyServer, proxyUser, proxyPassword, Debug, Debugdir, null, token);
+        }
+
+        public string InviaPatientSummary(string cfMedico, string patsumXml, string url, bool askPin, int timeout, string proxyServer, string proxyUser, string proxyPassword)
+        {
+            return InviaPatientSummary(cfMedico, patsumXml, url, askPin, timeout, proxyServer, proxyUser, proxyPassword, Debug, Debugdir, null);
+        }
+
+        public string GetLibrettoVaccinalePaziente(string cfMedico, string idMedico, string idPaziente, string url, bool askPin, int timeout, string proxyServer, string proxyUser, string proxyPassword)
+        {
+            return GetLibrettoVaccinalePaziente(cfMedico, idMedico, idPaziente, url, askPin, timeout, proxyServer, proxyUser, proxyPassword, Debug, Debugdir);
+        }
+
+        /// <summary>
+        /// The form is read as a SchedaTSE, so text that isn't one fails, and sent as the serializer
+        /// writes it, with the sign-in token, to the regional setting url_scheda_valutazione.
+        /// </summary>
+        public string InviaSchedaValutazioneSanitaria(string xml)
+        {
+            var methodName = "InviaSchedaValutazioneSanitaria";
+            XmlSerializer serial = new XmlSerializer(typeof(SchedaTSE));
+            SchedaTSE scheda = (SchedaTSE)serial.Deserialize(new StringReader(xml));
+            var token = Utility.PdsNotificationHelper.NotificaEvento("TORNERIX_TOKEN", "empty", "", 10_000).ToString();
+
+            StringBuilder envelope = new StringBuilder();
+            envelope.AppendLine(@"<soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"">");
+            envelope.AppendLine(@"<soapenv:Body>");
+            using (XmlWriter writer = XmlWriter.Create(envelope, new XmlWriterSettings { OmitXmlDeclaration = true }))
+            {
+                serial.Serialize(writer, scheda);
+            }
+            envelope.AppendLine();
+            envelope.AppendLine(@"</soapenv:Body>");
+            envelope.AppendLine(@"</soapenv:Envelope>");
+
+            string sUrl = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(@"mw_gate\TORNERIX", "url_scheda_valutazione", "");
+            return InternalSend(null, envelope.ToString(), sUrl, null, null, null, 60000, Debug, Debugdir, methodName, "text/xml; charset=utf-8", null, token);
         }
     }
 }

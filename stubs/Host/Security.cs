@@ -46,11 +46,12 @@ namespace Millennium.Security
 	public static class CertificateManager
 	{
 		/// <summary>
-		/// The first certificate in CurrentUser\My, null when the store has none.
+		/// The first certificate in CurrentUser\My, null when the store has none. The store is named as
+		/// TornerixManager names it, "my": Mono keeps stores in folders and tells names apart by case.
 		/// </summary>
 		public static X509Certificate2 GetCertificateWithGui()
 		{
-			X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+			X509Store store = new X509Store("my", StoreLocation.CurrentUser);
 			store.Open(OpenFlags.ReadOnly);
 			try
 			{

@@ -1,7 +1,8 @@
 // Stand-in for the Tornerix regional services (SOAP registry, exemptions, NRE, clinical events, the
 // health record service) and for their sign-in service, on http://127.0.0.1:PORT/. Every answer is
 // computed from the request and assistiti.xml; the service is told by the request body, so every
-// path answers every service, but /auth, /token and /logout.
+// path answers every service, but /auth, /token and /logout. The record service and the assessment
+// form need a bearer token that /token issued; any other request may carry one, and then it must be valid.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -126,7 +127,7 @@ namespace Regione
 							sessione.Attiva = false;
 						}
 					}
-					else if (autorizzazione != null && SessioneDelToken(autorizzazione) == null)
+					else if ((autorizzazione != null || richiesta.HttpMethod == "GET" || corpo.Contains("<SchedaTSE")) && SessioneDelToken(autorizzazione ?? "") == null)
 					{
 						stato = 401;
 						risposta = "Token non valido";

@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Millennium.Security;
 using Regione;
@@ -25,11 +29,14 @@ namespace CalreMex.Tests
 		public static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
 		public static readonly string Url;
 		public static readonly ServizioRegione Regione;
-		public static readonly X509Certificate2 Certificato = new X509Certificate2(Convert.FromBase64String("MIICFDCCAX2gAwIBAgIUEYkNYK9STmaydvMNOhRCLlHYGE4wDQYJKoZIhvcNAQELBQAwGzEZMBcGA1UEAwwQVFNUTURDODBBMDFINTAxWDAgFw0yNjEyMTMxNDIzNDlaGA8yMTI2MTExOTE0MjM0OVowGzEZMBcGA1UEAwwQVFNUTURDODBBMDFINTAxWDCBnzANBgkqhkiG9w0BAQEFAAOBjQAwgYkCgYEA8+CsCtZVnLRHf4mHxOxsFHWCcEzmU5+54nS8vO3bDBUWkke3y7D1OV53s9QmKtOJ5lQKvQz32Ww4a5G/c4OTsXmxSze+qSJzqOAQ9rBXLMr+fwjb63mpsk4uFN8ezmWwZW728T7lxs8ngzPe9XLhQGve02rVdn6g5HUNACuqMqsCAwEAAaNTMFEwHQYDVR0OBBYEFKyzntqOnlBJdzjUVfcdH5ClrVsVMB8GA1UdIwQYMBaAFKyzntqOnlBJdzjUVfcdH5ClrVsVMA8GA1UdEwEB/wQFMAMBAf8wDQYJKoZIhvcNAQELBQADgYEAvlVPBd23HDRV0e95qnBjG4fE65qo9n66WDO7xExdUqqi0nHF8BJm3jXaLKsae5GTS6CcPYBqyNsnJHdtaMO/rQ9wd6jSaqqeTlsGYjfrMJ+OK5tMeHvk88ufGpE9OCbMNY8zoNtEpUXOVdAyn1zZ/RzJPJcrTVn+5dXOmetMtvc="));
+		private static readonly X509Certificate2 Certificato = new X509Certificate2(Convert.FromBase64String("MIICFDCCAX2gAwIBAgIUEYkNYK9STmaydvMNOhRCLlHYGE4wDQYJKoZIhvcNAQELBQAwGzEZMBcGA1UEAwwQVFNUTURDODBBMDFINTAxWDAgFw0yNjEyMTMxNDIzNDlaGA8yMTI2MTExOTE0MjM0OVowGzEZMBcGA1UEAwwQVFNUTURDODBBMDFINTAxWDCBnzANBgkqhkiG9w0BAQEFAAOBjQAwgYkCgYEA8+CsCtZVnLRHf4mHxOxsFHWCcEzmU5+54nS8vO3bDBUWkke3y7D1OV53s9QmKtOJ5lQKvQz32Ww4a5G/c4OTsXmxSze+qSJzqOAQ9rBXLMr+fwjb63mpsk4uFN8ezmWwZW728T7lxs8ngzPe9XLhQGve02rVdn6g5HUNACuqMqsCAwEAAaNTMFEwHQYDVR0OBBYEFKyzntqOnlBJdzjUVfcdH5ClrVsVMB8GA1UdIwQYMBaAFKyzntqOnlBJdzjUVfcdH5ClrVsVMA8GA1UdEwEB/wQFMAMBAf8wDQYJKoZIhvcNAQELBQADgYEAvlVPBd23HDRV0e95qnBjG4fE65qo9n66WDO7xExdUqqi0nHF8BJm3jXaLKsae5GTS6CcPYBqyNsnJHdtaMO/rQ9wd6jSaqqeTlsGYjfrMJ+OK5tMeHvk88ufGpE9OCbMNY8zoNtEpUXOVdAyn1zZ/RzJPJcrTVn+5dXOmetMtvc="));
 		public static ArpaHelper Arpa;
 
 		static Ambiente()
 		{
+			// Under Mono in xunit's test domain, the system.data section loses App.config's provider
+			// after the first sign-in; read the providers now, while they are whole (they are kept).
+			DbProviderFactories.GetFactoryClasses();
 			TcpListener libero = new TcpListener(IPAddress.Loopback, 0);
 			libero.Start();
 			int porta = ((IPEndPoint)libero.LocalEndpoint).Port;
@@ -83,18 +90,36 @@ namespace CalreMex.Tests
 		public static string Accedi()
 		{
 			Arpa = new ArpaHelper();
-			HttpWebRequest richiesta = (HttpWebRequest)WebRequest.Create(Arpa.Notification("TORNERIX_LOGIN", "", ""));
+			Arpa.Notification("TORNERIX_CALLBACK", Callback(Redirect(Arpa.Notification("TORNERIX_LOGIN", "", ""))), "");
+			return Arpa.Notification("TORNERIX_TOKEN", "", "");
+		}
+
+		/// <summary>
+		/// Where the sign-in service sends the browser back, with its code and the state.
+		/// </summary>
+		public static string Redirect(string login)
+		{
+			HttpWebRequest richiesta = (HttpWebRequest)WebRequest.Create(login);
 			richiesta.AllowAutoRedirect = false;
 			using (WebResponse risposta = richiesta.GetResponse())
 			{
-				Arpa.Notification("TORNERIX_CALLBACK", Callback(risposta.Headers["Location"]), "");
+				return risposta.Headers["Location"];
 			}
-			return Arpa.Notification("TORNERIX_TOKEN", "", "");
 		}
 
 		public static string Callback(string url)
 		{
 			return "<arpa><url>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(url)) + "</url></arpa>";
+		}
+
+		/// <summary>
+		/// The requests that TornerixManager logged, encrypted, for a doctor and service.
+		/// </summary>
+		public static List<string> Richieste(string cfMedico, string servizio)
+		{
+			string file = Path.Combine(Base, "log", "TORNERIX", cfMedico + "_" + servizio + ".log");
+			return !File.Exists(file) ? new List<string>() : Regex.Matches(File.ReadAllText(file), "REQUEST\n(.+)\n").Cast<Match>()
+				.Select(m => Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(m.Groups[1].Value), null, DataProtectionScope.CurrentUser))).ToList();
 		}
 
 		public static void PulisciCarta(string cfMedico)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -41,7 +40,7 @@ namespace CalreMex.Tests
 			Ambiente.PulisciCarta(cf);
 			string carta = Ambiente.ConPin("12345", () => calre.GetCertificate(cf, true));
 			CardData letta = new TornerixManager().Deserialize(carta);
-			Assert.Equal(Ambiente.Certificato.GetSerialNumberString(), letta.Id);
+			Assert.Equal(CertificateManager.GetCertificateWithGui().GetSerialNumberString(), letta.Id);
 			Assert.Equal("12345", letta.Pin);
 			Assert.Equal(carta, new TornerixManager().GetCertificate(cf, false));
 		}
@@ -56,9 +55,7 @@ namespace CalreMex.Tests
 			Assert.Contains("CLMLSN60D10L219P", revocati);
 			Assert.DoesNotContain(Paziente, revocati);
 			calre.GetListaPazienti(Medico, "", "2026-12-31", StatoPazienti.Scelto, Url, false, 10000, null, null, null, null);
-			string log = File.ReadAllText(Path.Combine(Ambiente.Base, "log", "TORNERIX", Medico + "_LISTAPAZIENTI.log"));
-			string cifrata = Regex.Matches(log, "REQUEST\n(.+)\n").Cast<Match>().Last().Groups[1].Value;
-			string richiesta = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(cifrata), null, DataProtectionScope.CurrentUser));
+			string richiesta = Ambiente.Richieste(Medico, "LISTAPAZIENTI").Last();
 			Assert.Contains("<low nullFlavor=\"NI\" />", richiesta);
 			Assert.Contains("<high value=\"20261231\" />", richiesta);
 		}

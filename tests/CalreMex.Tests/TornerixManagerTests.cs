@@ -54,8 +54,8 @@ namespace CalreMex.Tests
 			Assert.DoesNotContain("CLMLSN60D10L219P", scelti);
 			Assert.Contains("CLMLSN60D10L219P", revocati);
 			Assert.DoesNotContain(Paziente, revocati);
-			calre.GetListaPazienti(Medico, "", "2026-12-31", StatoPazienti.Scelto, Url, false, 10000, null, null, null, null);
-			string richiesta = Ambiente.Richieste(Medico, "LISTAPAZIENTI").Last();
+			// The Scelto request, sent first, with an open start.
+			string richiesta = Ambiente.Richieste(Medico, "LISTAPAZIENTI").Reverse<string>().ElementAt(1);
 			Assert.Contains("<low nullFlavor=\"NI\" />", richiesta);
 			Assert.Contains("<high value=\"20261231\" />", richiesta);
 		}

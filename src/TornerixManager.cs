@@ -443,10 +443,10 @@ namespace CalreMex
                     // SelectSingleNode returns null for a missing element, so a package without
                     // any of these elements throws NullReferenceException, which is shown and
                     // rethrown.
-                    pacchettoCompleto.CodRegione = c.SelectSingleNode("sisrt-nre:IdentificativoPacchetto", nsmgr).InnerText;
+                    pacchettoCompleto.CodRegione = c.SelectSingleNode("sisrt-nre:CodRegione", nsmgr).InnerText;
                     pacchettoCompleto.CodRagPacchetto = c.SelectSingleNode("sisrt-nre:CodRagPacchetto", nsmgr).InnerText;
-                    pacchettoCompleto.IdentificativoPacchetto = c.SelectSingleNode("sisrt-nre:CodPacchetto", nsmgr).InnerText;
-                    pacchettoCompleto.CodPacchetto = c.SelectSingleNode("sisrt-nre:CodRegione", nsmgr).InnerText;
+                    pacchettoCompleto.IdentificativoPacchetto = c.SelectSingleNode("sisrt-nre:IdentificativoPacchetto", nsmgr).InnerText;
+                    pacchettoCompleto.CodPacchetto = c.SelectSingleNode("sisrt-nre:CodPacchetto", nsmgr).InnerText;
 
                     // The four package fields are joined to form the prefix that is stripped from
                     // the first and last NRE of the range, leaving only the variable part of each
@@ -460,10 +460,10 @@ namespace CalreMex
 
                 foreach (XmlNode p in parziali)
                 {
-                    string pacchettoCodRegione = p.SelectSingleNode("sisrt-nre:IdentificativoPacchetto", nsmgr).InnerText;
+                    string pacchettoCodRegione = p.SelectSingleNode("sisrt-nre:CodRegione", nsmgr).InnerText;
                     string pacchettoCodRag = p.SelectSingleNode("sisrt-nre:CodRagPacchetto", nsmgr).InnerText;
-                    string pacchettoIdentificativo = p.SelectSingleNode("sisrt-nre:CodPacchetto", nsmgr).InnerText;
-                    string pacchettoCodPacchetto = p.SelectSingleNode("sisrt-nre:CodRegione", nsmgr).InnerText;
+                    string pacchettoIdentificativo = p.SelectSingleNode("sisrt-nre:IdentificativoPacchetto", nsmgr).InnerText;
+                    string pacchettoCodPacchetto = p.SelectSingleNode("sisrt-nre:CodPacchetto", nsmgr).InnerText;
 
                     // A partial package whose values here are empty is skipped without adding any
                     // entries. Otherwise each NRE in its list becomes its own entry with first

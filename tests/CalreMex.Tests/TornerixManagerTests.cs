@@ -140,8 +140,8 @@ namespace CalreMex.Tests
 		[Fact]
 		public void SpacchettaPacchettiCompletiEParziali()
 		{
-			string pacchetto = "<sisrt-nre:IdentificativoPacchetto>090</sisrt-nre:IdentificativoPacchetto><sisrt-nre:CodRagPacchetto>{0}</sisrt-nre:CodRagPacchetto>"
-				+ "<sisrt-nre:CodPacchetto>1</sisrt-nre:CodPacchetto><sisrt-nre:CodRegione>{1}</sisrt-nre:CodRegione>";
+			string pacchetto = "<sisrt-nre:CodRegione>090</sisrt-nre:CodRegione><sisrt-nre:CodRagPacchetto>{0}</sisrt-nre:CodRagPacchetto>"
+				+ "<sisrt-nre:IdentificativoPacchetto>1</sisrt-nre:IdentificativoPacchetto><sisrt-nre:CodPacchetto>{1}</sisrt-nre:CodPacchetto>";
 			string risposta = "<env:Envelope xmlns:env=\"http://schemas.xmlsoap.org/soap/envelope/\"><env:Body><sisrt-nre:QueryNreResTNRE xmlns:sisrt-nre=\"http://www.regione.tornerix.it.org/sisrt/nre\"><sisrt-nre:Pacchetti>"
 				+ "<sisrt-nre:Pacchetto><sisrt-nre:PacchettoCompletoNre>" + string.Format(pacchetto, "01", "0001")
 				+ "<sisrt-nre:PrimoNrePacchetto>090011000100001</sisrt-nre:PrimoNrePacchetto><sisrt-nre:UltimoNrePacchetto>090011000100050</sisrt-nre:UltimoNrePacchetto></sisrt-nre:PacchettoCompletoNre></sisrt-nre:Pacchetto>"
@@ -151,7 +151,8 @@ namespace CalreMex.Tests
 				+ "<sisrt-nre:ElencoNrePacchetto><sisrt-nre:Nre>090011000300001</sisrt-nre:Nre></sisrt-nre:ElencoNrePacchetto></sisrt-nre:PacchettoParzialeNre></sisrt-nre:Pacchetto>"
 				+ "</sisrt-nre:Pacchetti></sisrt-nre:QueryNreResTNRE></env:Body></env:Envelope>";
 			var pacchetti = new TornerixManager().InternalUnpackListaNreAssegnati(risposta);
-			Assert.Equal(new[] { "00001-00050", "00007-00007", "00009-00009" }, pacchetti.Select(p => p.PrimoNrePacchetto + "-" + p.UltimoNrePacchetto));
+			Assert.Equal(new[] { "090 01 1 0001 00001-00050", "090 01 1 0002 00007-00007", "090 01 1 0002 00009-00009" },
+				pacchetti.Select(p => p.CodRegione + " " + p.CodRagPacchetto + " " + p.IdentificativoPacchetto + " " + p.CodPacchetto + " " + p.PrimoNrePacchetto + "-" + p.UltimoNrePacchetto));
 		}
 	}
 }

@@ -132,15 +132,21 @@ namespace CalreMex
 		{
 			var DoSpid = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "ARPA_enable_SPID", "");
 
+			// The stored tokens and code are forgotten first, whether or not the service is
+			// reached, so a later token event starts from a new sign-in.
+			var idToken = tokenResponse?.IdToken;
+			tokenResponse = new TokenResponse();
+			authorizationCode = string.Empty;
+
 			// Without an id token there is no session to end, so no request is sent.
-			if (string.IsNullOrEmpty(tokenResponse?.IdToken))
+			if (string.IsNullOrEmpty(idToken))
 			{
 				return;
 			}
 
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 
 				// Modifica l'URL base con quello passato via risorsa
 				string baseUrl = "https://auth.regione.tornerix.it/auth/realms/rt/protocol/openid-connect/logout";
@@ -151,13 +157,13 @@ namespace CalreMex
 				}
 				var request = new HttpRequestMessage(HttpMethod.Post, baseUrl);
 
-				var requestBody = $"id_token_hint={tokenResponse.IdToken}";
+				var requestBody = $"id_token_hint={idToken}";
 				var content = new StringContent(requestBody, Encoding.UTF8, "application/x-www-form-urlencoded");
 
 				request.Content = content;
 				// Only a masked placeholder for the id token reaches the debug log.
 				DAO.Millewin.ManagerProxy.getInstance().DebugLogManager.LogRequest(baseUrl + "\r\n\r\nid_token_hint=***", "TORNERIX", System.Reflection.MethodBase.GetCurrentMethod().Name, ".xml", false);
-				var response = httpClient.SendAsync(request).Result;
+				using var response = httpClient.SendAsync(request).Result;
 
 				if (response.IsSuccessStatusCode)
 				{
@@ -170,6 +176,7 @@ namespace CalreMex
 			}
 			catch (Exception ex)
 			{
+				DAO.Millewin.ManagerProxy.getInstance().DebugLogManager.LogResponse(ex.Message, "TORNERIX", System.Reflection.MethodBase.GetCurrentMethod().Name, ".xml", false);
 			}
 		}
 
@@ -196,7 +203,7 @@ namespace CalreMex
 					baseUrl = sOverWriteUrl;
 				}
 				
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 
 				// Se il token è già presente e scaduto
 				if (!string.IsNullOrEmpty(tokenResponse?.AccessToken) && IsTokenExpired(tokenResponse))
@@ -374,7 +381,7 @@ namespace CalreMex
 							throw new System.Exception($"Tentativo di Cross-Site Request Forgery, fallita verifica State.");
 						}
 
-						if (!string.IsNullOrEmpty("code"))
+						if (!string.IsNullOrEmpty(authCode))
 						{
 							this.SetAuthorizationCode(authCode);
 							// Exchanges the code straight away, so a later TORNERIX_TOKEN event

@@ -47,6 +47,7 @@ namespace CalreMex.Tests
 
 			arpa.Notification("TORNERIX_LOGOUT", "", "");
 			Assert.Equal(HttpStatusCode.Unauthorized, Chiedi(token));
+			Assert.True(string.IsNullOrEmpty(arpa.Notification("TORNERIX_TOKEN", "", "")));
 		}
 
 		[Fact]

@@ -23,6 +23,7 @@ namespace CalreMex
     {
         private User _user;
         private IMillewin _millewin;
+        private HashSet<long> _progressivi;
 
         /// <summary>
         /// Stores the user and practice-software handle in fields first, because the lookup and
@@ -34,6 +35,7 @@ namespace CalreMex
         {
             _user = User;
             _millewin = Millewin;
+            _progressivi = new HashSet<long>();
 
             // The doctor's regional id comes from the registry service, with the doctor's fiscal
             // code passed as both the doctor and the subject of the lookup. It is resolved once,
@@ -47,8 +49,11 @@ namespace CalreMex
             foreach (Assistito59Bis a in assistiti)
             {
                 // Resolved once per patient and reused for every record of that patient. It can
-                // come back null, and it is still passed on into each message.
+                // come back null, and then none of the patient's records is sent, since a message
+                // without the patient is not a valid record.
                 string universalId = getIdUniversalePaziente(a);
+                if (string.IsNullOrEmpty(universalId))
+                    continue;
 
                 //visite
                 foreach (Visita v in a.Visite)
@@ -57,11 +62,10 @@ namespace CalreMex
                     string prest = null;
 
                     // The record key's Progressivo is the timestamp in ticks, which are
-                    // 100-nanosecond units. Two records of the same kind with the same date and
-                    // time get the same Progressivo. Because the doctor and the year are the same
-                    // too, they end up with the same key. A date with no time part gives a
-                    // whole-day value, for example 1 day = 864,000,000,000 ticks.
-                    string progressivo = Convert.ToString(v.DataEffettuazione.Ticks);
+                    // 100-nanosecond units, kept apart from the other records of this send by
+                    // NuovoProgressivo. A date with no time part gives a whole-day value, for
+                    // example 1 day = 864,000,000,000 ticks.
+                    string progressivo = NuovoProgressivo(v.DataEffettuazione);
 
                     // Each type picks a fixed service code. The lists in the comments name
                     // services that have no place in these codes and are sent as the generic code
@@ -107,9 +111,7 @@ namespace CalreMex
                                  * 103505 - Otoscopia pneumatica
                                  */
                                 prest = "<sisrtacn:ACCESSI>103415 - ACCESSO AMBULATORIALE SENZA VISITA</sisrtacn:ACCESSI>";
-                                // Gives the same value as progressivo, because it converts the
-                                // same ticks.
-                                result = CreaPrestazione(v.DataEffettuazione, medicoRig, Convert.ToString(v.DataEffettuazione.Ticks), universalId, prest);
+                                result = CreaPrestazione(v.DataEffettuazione, medicoRig, progressivo, universalId, prest);
                             }
                             break;
                         case Tipologia.VisitaDomiciliare:
@@ -142,7 +144,7 @@ namespace CalreMex
                     string result = null;
                     string prest = null;
 
-                    string progressivo = Convert.ToString(r.DataEffettuazione.Ticks);
+                    string progressivo = NuovoProgressivo(r.DataEffettuazione);
 
                     // Every stay is sent with the same fixed access code, whatever its content.
                     prest = "<sisrtacn:ACCESSI>103417 - ACCESSO OSPEDALE DI COMUNITÀ </sisrtacn:ACCESSI>";
@@ -156,7 +158,7 @@ namespace CalreMex
                     string result = null;
                     string prest = null;
 
-                    string progressivo = Convert.ToString(p.DataEffettuazione.Ticks);
+                    string progressivo = NuovoProgressivo(p.DataEffettuazione);
 
                     // The database code is mapped to a regional PPIP description. When the mapping
                     // gives null or empty, the procedure is skipped without a message or a log
@@ -565,17 +567,33 @@ namespace CalreMex
         }
   
     /// <summary>
-    /// Sends one message at a time, and send waits for each call to finish. The address is fixed
-    /// here and is not read from the registry like the registry-service address.
+    /// Sends one message at a time, and send waits for each call to finish. The address is read
+    /// from the registry like the registry-service address, and a missing or empty value leaves
+    /// the default address.
     /// </summary>
     private void InviaFlusso(string xmlDaInviare)
         {
             string urlFlussi59Bis;
 
-            urlFlussi59Bis = "https://wse-med-test.rete.tornerix.it/aps/acnFruitore";
+            urlFlussi59Bis = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Millennium-Dedalus\mw_gate\TORNERIX", "url_flussi59bis", null) as string;
+            if (string.IsNullOrEmpty(urlFlussi59Bis))
+                urlFlussi59Bis = "https://wse-med-test.rete.tornerix.it/aps/acnFruitore";
 
             //invio dei dati
             tm.InviaFlussi59Bis(_user.CodiceFiscale, xmlDaInviare, urlFlussi59Bis, true, 60000, null, null, null, false, null, "flussi59bis_request");
+        }
+
+        /// <summary>
+        /// The Progressivo of a record's key: its date in ticks. Two records of this send with the
+        /// same date and time would share the key, because the doctor and the year are the same
+        /// too, so a later one takes the next free tick.
+        /// </summary>
+        private string NuovoProgressivo(DateTime data)
+        {
+            long ticks = data.Ticks;
+            while (!_progressivi.Add(ticks))
+                ticks++;
+            return Convert.ToString(ticks);
         }
 
         #region metodi di costruzione di frammento xml

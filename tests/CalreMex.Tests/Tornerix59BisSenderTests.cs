@@ -13,17 +13,20 @@ namespace CalreMex.Tests
 {
 	/// <summary>
 	/// 59bis records through Tornerix59BisSender.send: the registry service is the stand-in (set in
-	/// the registry, as the host does), the final send answers from the host's forced response.
+	/// the registry, as the host does), the final send goes to the stand-in too, or answers from the
+	/// host's forced response.
 	/// </summary>
 	public class Tornerix59BisSenderTests : IDisposable
 	{
 		private const string Percorso = @"SOFTWARE\Millennium-Dedalus\mw_gate\TORNERIX";
-		private readonly object urlPrecedente = Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + Percorso, "url_anagrafiche", null);
+		private static readonly string[] Indirizzi = { "url_anagrafiche", "url_flussi59bis" };
+		private readonly object[] precedenti = Indirizzi.Select(nome => Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + Percorso, nome, null)).ToArray();
 
 		public Tornerix59BisSenderTests()
 		{
 			Ambiente.Impostazioni("", "");
 			Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + Percorso, "url_anagrafiche", Ambiente.Url + "anagrafica");
+			Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + Percorso, "url_flussi59bis", Ambiente.Url + "flussi59bis");
 			Directory.CreateDirectory(Path.Combine(Ambiente.Base, "debug", "forced"));
 			File.WriteAllText(Path.Combine(Ambiente.Base, "debug", "forced", "Tornerix_InviaFlussi59Bis.xml"), "<Ricevuta/>");
 		}
@@ -32,13 +35,16 @@ namespace CalreMex.Tests
 		{
 			using (RegistryKey chiave = Registry.LocalMachine.CreateSubKey(Percorso))
 			{
-				if (urlPrecedente == null)
+				for (int i = 0; i < Indirizzi.Length; i++)
 				{
-					chiave.DeleteValue("url_anagrafiche", false);
-				}
-				else
-				{
-					chiave.SetValue("url_anagrafiche", urlPrecedente);
+					if (precedenti[i] == null)
+					{
+						chiave.DeleteValue(Indirizzi[i], false);
+					}
+					else
+					{
+						chiave.SetValue(Indirizzi[i], precedenti[i]);
+					}
 				}
 			}
 		}
@@ -63,7 +69,11 @@ namespace CalreMex.Tests
 			paziente.Ppips.Add(new PPIP { DataEffettuazione = giorno, Codice = "0000001" });
 			paziente.Ppips.Add(new PPIP { DataEffettuazione = giorno, Codice = "0000019" });
 
+			File.Delete(Path.Combine(Ambiente.Base, "debug", "forced", "Tornerix_InviaFlussi59Bis.xml"));
+			int ricevuti = Directory.CreateDirectory(Ambiente.Regione.CartellaRicevuti).GetFiles("RFC194_*").Length;
 			List<string> inviati = Invia(Ambiente.Medico, paziente);
+			Assert.Equal(ricevuti + inviati.Count, Directory.GetFiles(Ambiente.Regione.CartellaRicevuti, "RFC194_*").Length);
+			Assert.Equal(inviati.Count, inviati.Select(m => Regex.Match(m, "<sisrtacn:Progressivo>(\\d+)<").Groups[1].Value).Distinct().Count());
 			Assert.Equal(new[] { "103421", "103415", "103415", "103422", "103414", "103413", "103417", "102109" },
 				inviati.Select(m => Regex.Match(m, "<sisrtacn:(?:VISITE|ACCESSI|PPIP)>(\\d+)").Groups[1].Value));
 			Assert.All(inviati, m => Assert.Contains("<sisrtacn:MedicoInviante>MMG00001</sisrtacn:MedicoInviante><sisrtacn:Progressivo>", m));
@@ -76,7 +86,9 @@ namespace CalreMex.Tests
 			Ambiente.Impostazioni("[medtrack]", "[medtrack]\nESA77=PRIV77");
 			Assistito59Bis paziente = new Assistito59Bis { CodiceFiscale = "NNNNNN00N00N000N", IdMw = new IdMw { IdEsa = "ESA77" } };
 			paziente.Ricoveri.Add(new Ricovero { DataEffettuazione = DateTime.Today });
-			Assert.Contains("<sisrtacn:Paziente>PRIV77</sisrtacn:Paziente>", Invia(Ambiente.Medico, paziente).Single());
+			Assistito59Bis senzaCodice = new Assistito59Bis();
+			senzaCodice.Ricoveri.Add(new Ricovero { DataEffettuazione = DateTime.Today });
+			Assert.Contains("<sisrtacn:Paziente>PRIV77</sisrtacn:Paziente>", Invia(Ambiente.Medico, paziente, senzaCodice).Single());
 
 			Exception errore = Assert.ThrowsAny<Exception>(() => Ambiente.ConPin("12345", () => Invia("XXXXXX00X00X000X")));
 			Assert.Equal("Impossibile determinare l'id regionale del medico", errore.Message);

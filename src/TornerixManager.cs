@@ -162,7 +162,7 @@ namespace CalreMex
             StringBuilder cmd = new StringBuilder();
             cmd.AppendLine("<PRPA_IN201305UV02 ITSVersion=\"XML_1.0\" xsi:schemaLocation=\"urn:hl7-org:v3 ../../xsd/processable/multicacheschemas/PRPA_IN201305UV02.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"urn:hl7-org:v3\">");
             cmd.AppendLine("<id root=\"2.16.840.1.113883.2.9.3.16.4.3\" extension=\"IDMSG\" displayable=\"true\" assigningAuthorityName=\"Azienda\" />");
-            cmd.AppendLine("<creationTime value=\"" + oggi.ToString("yyyyMMddhhmmss") + "\" />");
+            cmd.AppendLine("<creationTime value=\"" + oggi.ToString("yyyyMMddHHmmss") + "\" />");
             cmd.AppendLine("<interactionId root=\"2.16.840.1.113883.1.6\" extension=\"PRPA_IN201305UV02\" />");
             cmd.AppendLine("<processingCode code=\"P\" />");
             cmd.AppendLine("<processingModeCode code=\"I\" />");
@@ -180,7 +180,7 @@ namespace CalreMex
             cmd.AppendLine("<controlActProcess moodCode=\"EVN\" classCode=\"CACT\">");
             cmd.AppendLine("<id displayable=\"true\" assigningAuthorityName=\"DEDALUS\" root=\"2.16.840.1.113883.2.9.2.90.3.1.4.6\" extension=\"ID_CACT\" />");
             cmd.AppendLine("<code codeSystemName=\"HL7TriggerEventCode\" codeSystem=\"2.16.840.1.113883.1.6\" code=\"EVENTCODE\" />");
-            cmd.AppendLine("<effectiveTime value=\"" + oggi.ToString("yyyyMMddhhmmss") + "\" />");
+            cmd.AppendLine("<effectiveTime value=\"" + oggi.ToString("yyyyMMddHHmmss") + "\" />");
             cmd.AppendLine("<queryByParameter>");
             cmd.AppendLine("<queryId root=\"2.16.840.1.113883.2.9.3.12.4.6\" assigningAuthorityName=\"DEDALUS\" extension=\"C632A452-99CB-4C0A-85FA-39554C34AFA5\" />");
             cmd.AppendLine("<statusCode code=\"new\" />");
@@ -242,7 +242,7 @@ namespace CalreMex
             StringBuilder cmd = new StringBuilder();
             cmd.Append("<PRPA_IN101307UV02 ITSVersion=\"XML_1.0\" xsi:schemaLocation=\"urn:hl7-org:v3   ../../processable/multicacheschemas/PRPA_IN101307UV02.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"urn:hl7-org:v3\" >");
             cmd.Append("<id root=\"2.16.840.1.113883.2.9.99.4.3\" extension=\"" + guid1 + "\" displayable=\"true\" assigningAuthorityName=\"Azienda\" />");
-            cmd.Append("<creationTime value=\"" + oggi.ToString("yyyyMMddhhmmss") + "\"/>");
+            cmd.Append("<creationTime value=\"" + oggi.ToString("yyyyMMddHHmmss") + "\"/>");
             cmd.Append("<interactionId root=\"2.16.840.1.113883.1.6\" extension=\"PRPA_IN101307UV02\" />");
             cmd.Append("<processingCode code = \"P\" />");
             cmd.Append("<processingModeCode code=\"T\" />");
@@ -288,7 +288,7 @@ namespace CalreMex
             String guid3 = Guid.NewGuid().ToString();
             cmd.Append("<PRPA_IN101305UV02 ITSVersion=\"XML_1.0\" xsi:schemaLocation=\"urn:hl7-org:v3   ../../processable/multicacheschemas/PRPA_IN101305UV02.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"urn:hl7-org:v3\" >");
             cmd.Append("<id root=\"2.16.840.1.113883.2.9.2.90.3.1.4.3\" extension=\"" + guid1 + "\" displayable=\"true\" assigningAuthorityName=\"Azienda\"/>");
-            cmd.Append("<creationTime value=\"" + oggi.ToString("yyyyMMddhhmmss") + "\"/>");
+            cmd.Append("<creationTime value=\"" + oggi.ToString("yyyyMMddHHmmss") + "\"/>");
             cmd.Append("<interactionId root=\"2.16.840.1.113883.1.6\" extension=\"PRPA_IN201305UV\"/>");
             cmd.Append("<processingCode code=\"P\"/>");
             cmd.Append("<processingModeCode code=\"T\"/>");
@@ -1099,8 +1099,7 @@ namespace CalreMex
             }
 
             // Once a certificate is cached, every later call returns it and ignores askPin and
-            // cfMedico. ClearCertificate clears _cardData and the serial file but does not reset
-            // this field.
+            // cfMedico, until ClearCertificate resets this field.
             if (this.certificate != null)
             {
                 carddata = _cardData;
@@ -1800,8 +1799,8 @@ namespace CalreMex
         }
 
         /// <summary>
-        /// Only the serial file and the in-memory card data are cleared. The PIN file and the
-        /// cached certificate field are left as they are.
+        /// The serial file, the in-memory card data and the cached certificate are cleared. The
+        /// PIN file is left as it is.
         /// </summary>
         public void ClearCertificate(string cfMedico)
         {
@@ -1811,6 +1810,7 @@ namespace CalreMex
             {
                 _cardData = null;
             }
+            this.certificate = null;
         }
 
         private void InternalClearSerialFromFile(string cfMedico)

@@ -43,6 +43,8 @@ namespace CalreMex.Tests
 			Assert.Equal(CertificateManager.GetCertificateWithGui().GetSerialNumberString(), letta.Id);
 			Assert.Equal("12345", letta.Pin);
 			Assert.Equal(carta, new TornerixManager().GetCertificate(cf, false));
+			((TornerixManager)calre).ClearCertificate(cf);
+			Assert.Equal(carta, calre.GetCertificate(cf, false));
 		}
 
 		[Fact]
